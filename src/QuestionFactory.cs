@@ -19,7 +19,7 @@ namespace Mathstorm
             {
                 case 0:
                 {
-                    int a = random.Next(2, 6), b = random.Next(2, 8), c = random.Next(1, 10), d = random.Next(1, 10), k = random.Next(-3, 4);
+                    int a = random.Next(2, 6), b = random.Next(2, 8), c = random.Next(2, 10), d = random.Next(1, 10), k = random.Next(-3, 4);
                     int answer = 3 * a * k * k + 2 * b * k + c;
                     return Build(Calculus, "Derivative at a point", "f(x) = " + a + "x^3 + " + b + "x^2 + " + c + "x + " + d + ". What is f'(" + k + ")?",
                         answer, "f'(x) = " + 3 * a + "x^2 + " + 2 * b + "x + " + c + ", so f'(" + k + ") = " + answer + ".",

@@ -38,11 +38,18 @@ namespace R2API.Networking
     {
         private static readonly Dictionary<string, Func<INetMessage>> messageTypes = new Dictionary<string, Func<INetMessage>>();
 
-        /// <summary>Hands a written frame on: the host's frames to every client, a client's to the host.</summary>
+        /// <summary>
+        /// Hands a written frame on: a client's to the host; the host's to every client, its own
+        /// local client included, whose handlers then skip what the host already applied.
+        /// </summary>
         public static Action<NetworkDestination, byte[]> deliver = (destination, frame) =>
         {
-            if (destination == NetworkDestination.Clients) NetworkServer.SendToAll(frame);
-            else NetworkClient.SendToServer(frame);
+            if (destination == NetworkDestination.Server) NetworkClient.SendToServer(frame);
+            else
+            {
+                NetworkServer.SendToAll(frame);
+                NetworkConnection.received.Enqueue(frame);
+            }
         };
 
         public static void RegisterMessageType<T>() where T : INetMessage, new()
