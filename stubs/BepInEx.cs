@@ -37,14 +37,7 @@ namespace BepInEx
             SoftDependency = 2
         }
 
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency)
-        {
-            DependencyGUID = guid;
-            Flags = flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using Mathstorm;
 using R2API.Networking;
 using RoR2;
 using UnityEngine;
