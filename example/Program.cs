@@ -70,7 +70,7 @@ while (true)
             }
         }
         else if (words[0] == "click" && words.Length == 2 && int.TryParse(words[1], out int button)) GUI.clickedButton = button;
-        else if (words[0].Split('+').All(k => Enum.IsDefined(typeof(KeyCode), k))) Input.pressed.UnionWith(words[0].Split('+').Select(Enum.Parse<KeyCode>));
+        else if (words[0].Split('+') is var keys && keys.All(k => Enum.IsDefined(typeof(KeyCode), k))) Input.pressed.UnionWith(keys.Select(Enum.Parse<KeyCode>));
         else Console.WriteLine("Unknown command: " + command);
     }
     Frame();

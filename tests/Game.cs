@@ -40,7 +40,10 @@ namespace Mathstorm.Tests
         public string Text => string.Join("\n", Screen);
 
         /// <summary>The open round's right answer, which only the host's state holds.</summary>
-        public int Correct => ((MathQuestion)typeof(MathstormPlugin).GetField("serverQuestion", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Plugin)).CorrectIndex;
+        public int Correct => Field<MathQuestion>("serverQuestion").CorrectIndex;
+
+        /// <summary>A private field of the plugin, for what the screen does not show.</summary>
+        public T Field<T>(string name) => (T)typeof(MathstormPlugin).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Plugin);
 
         public HealthComponent AddPlayer(bool alive = true, TeamIndex team = TeamIndex.Player)
         {

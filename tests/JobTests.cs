@@ -147,7 +147,7 @@ namespace Mathstorm.Tests
                 foreach (string expected in new[] { "Correct! Practice only: no reward.", "Not quite. Practice only: no penalty.", "Practice timed out." })
                 {
                     Assert.Contains("LOCAL PRACTICE", game.Press(KeyCode.F7)[1]);
-                    int right = ((MathQuestion)typeof(MathstormPlugin).GetField("displayedQuestion", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(game.Plugin)).CorrectIndex;
+                    int right = game.Field<MathQuestion>("displayedQuestion").CorrectIndex;
                     if (expected.StartsWith("Correct")) game.Answer(right);
                     else if (expected.StartsWith("Not")) game.Answer((right + 1) % 4);
                     else game.Frame(25f);
@@ -223,7 +223,7 @@ namespace Mathstorm.Tests
             Run.instance = new Run();
             Assert.Equal("MATHSTORM CO-OP  |  Next: 10s", game.Frame()[0]);
 
-            var texture = (UnityEngine.Object)typeof(MathstormPlugin).GetField("darkBackground", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(game.Plugin);
+            var texture = game.Field<UnityEngine.Object>("darkBackground");
             Assert.False(texture == null);
             game.Dispose();
             Assert.Null(MathstormPlugin.Instance);
