@@ -14,7 +14,7 @@ namespace Mathstorm
     /// Every peer needs the same build because the four message types registered in Awake must
     /// exist, with the same field order, on the host and on all clients.
     /// </summary>
-    [BepInPlugin("com.mathstormcoopexams.ror2", "Mathstorm Co-op Exams", "1.0.0")]
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     [BepInDependency("com.bepis.r2api.networking", BepInDependency.DependencyFlags.HardDependency)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.EveryoneNeedSameModVersion)]
     public sealed class MathstormPlugin : BaseUnityPlugin
