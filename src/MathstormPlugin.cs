@@ -66,7 +66,7 @@ namespace Mathstorm
         private int teamCorrect;
         private int teamAttempts;
 
-        // Client display compatibility helpers.
+        // Client copy of the host's schedule.
         private float nextExamAtClient;
         /// <summary>
         /// Clients receive this from the host's status message; the host reads its own config
