@@ -30,14 +30,12 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        [Flags]
         public enum DependencyFlags
         {
-            HardDependency = 1,
-            SoftDependency = 2
+            HardDependency = 1
         }
 
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { }
+        public BepInDependency(string guid, DependencyFlags flags) { }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

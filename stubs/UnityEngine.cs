@@ -77,7 +77,7 @@ namespace UnityEngine
 
     public enum TextureFormat { RGBA32 }
     public enum FontStyle { Normal, Bold }
-    public enum TextAnchor { UpperLeft, MiddleLeft }
+    public enum TextAnchor { MiddleLeft }
 
     public class Texture2D : Object
     {
